@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ExifWork {
+    public partial class App : Application {
+
+    }
+}

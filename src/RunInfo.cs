@@ -1,0 +1,12 @@
+namespace ExifWork
+{
+    /// <summary>
+    /// Holds no state; its only member is an empty constructor.
+    /// </summary>
+    public class RunInfo
+    {
+        public RunInfo()
+        {
+        }
+    }
+}
