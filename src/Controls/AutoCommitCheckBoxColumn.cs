@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Windows.Controls;
 
 namespace ExifWork.Controls
 {
@@ -8,7 +7,7 @@ namespace ExifWork.Controls
     /// Checkbox column that commits each toggle straight away, so the bound item changes without
     /// the user leaving the cell.
     /// </summary>
-    public class AutoCommitCheckBoxColumn : Microsoft.Windows.Controls.DataGridCheckBoxColumn
+    public class AutoCommitCheckBoxColumn : System.Windows.Controls.DataGridCheckBoxColumn
     {
         void checkBox_Unchecked(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -20,7 +19,7 @@ namespace ExifWork.Controls
             CommitCellEdit((FrameworkElement)sender);
         }
 
-        protected override FrameworkElement GenerateEditingElement(Microsoft.Windows.Controls.DataGridCell cell, object dataItem)
+        protected override FrameworkElement GenerateEditingElement(System.Windows.Controls.DataGridCell cell, object dataItem)
         {
             CheckBox checkBox = (CheckBox)base.GenerateEditingElement(cell, dataItem);
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using Microsoft.Windows.Controls;
 namespace ExifWork.Controls
 {
     /// <summary>
@@ -53,7 +52,7 @@ namespace ExifWork.Controls
             }
         }
 
-        protected override FrameworkElement GenerateElement(Microsoft.Windows.Controls.DataGridCell cell, object dataItem)
+        protected override FrameworkElement GenerateElement(System.Windows.Controls.DataGridCell cell, object dataItem)
         {
             Label label = new Label()
             {
