@@ -168,12 +168,12 @@ namespace ExifWork
             
             removeUnappointed = checkBox_RemoveAll.IsChecked == true;
             // Only enabled rules are copied, each with its value array cloned, so grid edits
-            // during the run do not reach the worker. Two enabled rules with the same exifId make
-            // Add throw.
+            // during the run do not reach the worker. Of two enabled rules with the same exifId,
+            // the later one is kept.
             foreach (ExifFormatEntry entry in ExifFormatView.exifFormatModel.formatCollection)
             {
                 if(entry.isEnabled)
-                    formatInfo.Add(entry.exifId, new ExifFormatEntry(entry.isEnabled, entry.method, entry.exifId, entry.exifType, (byte[])entry.exifValue.Clone()));
+                    formatInfo[entry.exifId] = new ExifFormatEntry(entry.isEnabled, entry.method, entry.exifId, entry.exifType, (byte[])entry.exifValue.Clone());
             }
             foreach (TargetFile filePath in filePathCollection)
             {
@@ -480,7 +480,8 @@ namespace ExifWork
                     int exifId = Convert.ToInt32(splits[2]);
                     short exifType = Convert.ToInt16(splits[3]);
                     // Accepts '-' or space between bytes, e.g. "41-42-00" gives 0x41, 0x42, 0x00.
-                    string[] hexs = splits[4].Split(new char[]{'-', ' '});
+                    // An empty field is an empty value.
+                    string[] hexs = splits[4].Split(new char[]{'-', ' '}, StringSplitOptions.RemoveEmptyEntries);
                     byte[] exifValue = new byte[hexs.Length];
                     int i = 0;
                     foreach (string hex in hexs)
