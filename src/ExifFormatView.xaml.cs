@@ -104,7 +104,7 @@ namespace ExifWork {
         }
         
         private void ExifFormatList_Sorting(object sender, System.Windows.Controls.DataGridSortingEventArgs e) {
-            // Handled suppresses the toolkit's own sort so only the custom comparer orders the
+            // Handled suppresses the grid's own sort so only the custom comparer orders the
             // view.
             e.Handled = true;
 
