@@ -123,7 +123,8 @@ namespace ExifWork {
         public static string value2String(DataType type, byte[] value) {
             if (type == DataType.ASCII) { return Encoding.ASCII.GetString(value).TrimEnd('\0'); }
             List<string> values = new List<string>();
-            for (int i = 0; i + valueSize(type) <= value.Length; i += valueSize(type)) {
+            int size = valueSize(type);
+            for (int i = 0; i + size <= value.Length; i += size) {
                 values.Add(oneValue2String(type, value, i));
             }
             return String.Join(", ", values);
