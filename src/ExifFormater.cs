@@ -75,44 +75,52 @@ namespace ExifWork {
             }
             
             string tempFileName = System.IO.Path.GetTempFileName();
-            
-            var enc = System.Drawing.Imaging.Encoder.Transformation;
-            EncoderParameters encoderParameters = new EncoderParameters(1);
-            
-            EncoderParameter encoderParameter;
-            ImageCodecInfo jpgEncoder = GetEncoderInfo("image/jpeg");
-            
-            // Rotating 90 and then 270 leaves the orientation unchanged. Saving through the JPEG
-            // Transformation encoder writes the edited properties.
-            encoderParameter = new EncoderParameter(enc, (long)EncoderValue.TransformRotate90);
-            encoderParameters.Param[0] = encoderParameter;
-            image.Save(tempFileName, jpgEncoder, encoderParameters);
+            // The second save goes here, so the original is replaced only after both saves succeed.
+            string savedFileName = System.IO.Path.GetTempFileName();
 
-            // Image.FromFile keeps the file open until disposed. The deletes below need it
-            // released.
-            image.Dispose();
-            image = null;
-            GC.Collect();
+            try {
+                var enc = System.Drawing.Imaging.Encoder.Transformation;
+                EncoderParameters encoderParameters = new EncoderParameters(1);
 
-            // Removed first so the second save can write under the original name.
-            File.Delete(imageFileName);
+                EncoderParameter encoderParameter;
+                ImageCodecInfo jpgEncoder = GetEncoderInfo("image/jpeg");
 
-            image = Image.FromFile(tempFileName);
+                // Rotating 90 and then 270 leaves the orientation unchanged. Saving through the JPEG
+                // Transformation encoder writes the edited properties.
+                encoderParameter = new EncoderParameter(enc, (long)EncoderValue.TransformRotate90);
+                encoderParameters.Param[0] = encoderParameter;
+                image.Save(tempFileName, jpgEncoder, encoderParameters);
 
-            encoderParameter = new EncoderParameter(enc, (long)EncoderValue.TransformRotate270);
-            encoderParameters.Param[0] = encoderParameter;
-            image.Save(imageFileName, jpgEncoder, encoderParameters);
+                // Image.FromFile keeps the file open until disposed. The deletes below need it
+                // released.
+                image.Dispose();
+                image = null;
+                GC.Collect();
 
-            image.Dispose();
-            image = null;
-            GC.Collect();
+                image = Image.FromFile(tempFileName);
 
-            File.SetCreationTime(imageFileName, dateTimeCreated);
-            File.SetLastWriteTime(imageFileName, dateTimeModified);
-            File.SetAttributes(imageFileName, dateAttributes);
+                encoderParameter = new EncoderParameter(enc, (long)EncoderValue.TransformRotate270);
+                encoderParameters.Param[0] = encoderParameter;
+                image.Save(savedFileName, jpgEncoder, encoderParameters);
 
-            // The temp file can only go once the image loaded from it is disposed.
-            File.Delete(tempFileName);
+                image.Dispose();
+                image = null;
+                GC.Collect();
+
+                // Removed first so the copy can write under the original name.
+                File.Delete(imageFileName);
+                File.Copy(savedFileName, imageFileName);
+
+                File.SetCreationTime(imageFileName, dateTimeCreated);
+                File.SetLastWriteTime(imageFileName, dateTimeModified);
+                File.SetAttributes(imageFileName, dateAttributes);
+            }
+            finally {
+                // A failed save leaves the image open; the temp files can only go once it is disposed.
+                if (image != null) { image.Dispose(); }
+                File.Delete(tempFileName);
+                File.Delete(savedFileName);
+            }
     
         }
     }

@@ -121,7 +121,19 @@ namespace ExifWork
             foreach (TargetFile filePath in targetFileList)
             {
                 cnt++;
-                ExifFormater.formatImageExif(filePath.filePath, formatInfo, removeUnappointed);
+                try
+                {
+                    ExifFormater.formatImageExif(filePath.filePath, formatInfo, removeUnappointed);
+                }
+                catch
+                {
+                    // A file that cannot be rewritten, e.g. a read-only one, is reported and the run goes on.
+                    string failedPath = filePath.filePath;
+                    this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (SendOrPostCallback)delegate(Object obj)
+                        {
+                            System.Windows.MessageBox.Show("저장 중에 알 수 없는 오류가 발생하였습니다.[" + failedPath + "]", "Exif-Work", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }, null);
+                }
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (SendOrPostCallback)delegate(Object obj)
                     {
                         runProgressBar.Value = cnt;
@@ -219,6 +231,8 @@ namespace ExifWork
         private void FileListView_Drop(object sender, DragEventArgs e)
         {
             string[] filenames = (string[])e.Data.GetData(DataFormats.FileDrop);
+            // Data that is no file list, such as text, gives null.
+            if (filenames == null) return;
             foreach (string filename in filenames)
             {
                 AddFile(filename);
@@ -365,9 +379,11 @@ namespace ExifWork
                         PropertyItem[] items = image.PropertyItems;
                         foreach (PropertyItem pItem in items)
                         {
-                            ExifFormatEntry entry = new ExifFormatEntry(true, ExifFormatEntry.FormatMethod.KEEP, pItem.Id, pItem.Type, pItem.Value);
+                            // A zero-length property gives a null Value, kept as an empty value.
+                            ExifFormatEntry entry = new ExifFormatEntry(true, ExifFormatEntry.FormatMethod.KEEP, pItem.Id, pItem.Type, pItem.Value ?? new byte[0]);
                             ExifFormatView.exifFormatModel.formatCollection.Add(entry);
                         }
+                        image.Dispose();
                     }
                 }
             }
@@ -378,6 +394,7 @@ namespace ExifWork
             RegistryKey regKey = Registry.CurrentUser;
             regKey = regKey.CreateSubKey(@"Software\ExifWork\Config", RegistryKeyPermissionCheck.ReadWriteSubTree);
             regKey.SetValue("LastConfigFilePath", filePath);
+            regKey.Close();
             lastConfigFilePath = filePath;
         }
 
@@ -387,7 +404,9 @@ namespace ExifWork
             // CreateSubKey creates the key if it is missing. A missing value yields null, which
             // the constructor treats as no saved path.
             regKey = regKey.CreateSubKey(@"Software\ExifWork\Config", RegistryKeyPermissionCheck.ReadSubTree);
-            return (string)regKey.GetValue("LastConfigFilePath");
+            string filePath = (string)regKey.GetValue("LastConfigFilePath");
+            regKey.Close();
+            return filePath;
         }
 
         /// <summary>
@@ -422,6 +441,8 @@ namespace ExifWork
             }
             catch
             {
+                // Close flushes again and may fail the same way, e.g. on a full disk.
+                try { writer.Close(); } catch { }
                 System.Windows.MessageBox.Show("저장 중에 알 수 없는 오류가 발생하였습니다.", "Exif-Work", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return;
@@ -503,6 +524,10 @@ namespace ExifWork
             {
                 System.Windows.MessageBox.Show("잘못된 파일 형식입니다.[" + fileName + "]", "Exif-Work", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
+            }
+            finally
+            {
+                reader.Close();
             }
         }
 

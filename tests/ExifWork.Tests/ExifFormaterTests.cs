@@ -65,5 +65,22 @@ namespace ExifWork.Tests {
             Assert.Equal(text, File.ReadAllBytes(path));
             File.Delete(path);
         }
+
+        [Fact]
+        public void formatImageExif_failedSaveKeepsFileAndLeavesNoTempFile() {
+            // The JPEG encoder refuses an image wider than 65500 pixels.
+            string path = Path.GetTempFileName();
+            using (var bitmap = new Bitmap(70000, 1)) {
+                bitmap.Save(path, ImageFormat.Png);
+            }
+            byte[] png = File.ReadAllBytes(path);
+            var tempFiles = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").OrderBy(f => f);
+
+            Assert.ThrowsAny<Exception>(() => ExifFormater.formatImageExif(path, new Dictionary<int, ExifFormatEntry>(), true));
+
+            Assert.Equal(png, File.ReadAllBytes(path));
+            Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").OrderBy(f => f));
+            File.Delete(path);
+        }
     }
 }
