@@ -51,12 +51,12 @@ namespace ExifWork {
             /// Compares two ExifFormatEntry rows by the field behind the clicked column's header
             /// text.
             /// </summary>
-            public MySort(ListSortDirection direction, System.Windows.Controls.DataGridColumn column) {
+            public MySort(ListSortDirection direction, DataGridColumn column) {
                 this.Direction = direction;
                 this.Column = column;
             }
             public ListSortDirection Direction { get; private set; }
-            public System.Windows.Controls.DataGridColumn Column { get; private set; }
+            public DataGridColumn Column { get; private set; }
 
             int IComparer.Compare(object X, object Y) {
 
@@ -103,7 +103,7 @@ namespace ExifWork {
             }
         }
         
-        private void ExifFormatList_Sorting(object sender, System.Windows.Controls.DataGridSortingEventArgs e) {
+        private void ExifFormatList_Sorting(object sender, DataGridSortingEventArgs e) {
             // Handled suppresses the grid's own sort so only the custom comparer orders the
             // view.
             e.Handled = true;

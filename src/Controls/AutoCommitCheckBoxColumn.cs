@@ -7,7 +7,7 @@ namespace ExifWork.Controls
     /// Checkbox column that commits each toggle straight away, so the bound item changes without
     /// the user leaving the cell.
     /// </summary>
-    public class AutoCommitCheckBoxColumn : System.Windows.Controls.DataGridCheckBoxColumn
+    public class AutoCommitCheckBoxColumn : DataGridCheckBoxColumn
     {
         void checkBox_Unchecked(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -19,7 +19,7 @@ namespace ExifWork.Controls
             CommitCellEdit((FrameworkElement)sender);
         }
 
-        protected override FrameworkElement GenerateEditingElement(System.Windows.Controls.DataGridCell cell, object dataItem)
+        protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem)
         {
             CheckBox checkBox = (CheckBox)base.GenerateEditingElement(cell, dataItem);
 

@@ -52,7 +52,7 @@ namespace ExifWork.Controls
             }
         }
 
-        protected override FrameworkElement GenerateElement(System.Windows.Controls.DataGridCell cell, object dataItem)
+        protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
         {
             Label label = new Label()
             {
