@@ -42,8 +42,8 @@ namespace ExifWork {
             this.isEnabled = isEnabled;
             this.method = method;
             this.exifId = id;
-            // A new row starts with type code 1 and an empty value.
-            this.exifType = 1;
+            // A new row starts with type BYTE and an empty value.
+            this.exifType = (short)Exif.DataType.BYTE;
             this.exifValue = new byte[0];
         }
         public ExifFormatEntry(bool isEnabled, FormatMethod method, int id, short type, byte[] value) {

@@ -149,8 +149,7 @@ namespace ExifWork {
 
             // One entry per tag id known to Exif.id2Name, in that dictionary's key order.
             foreach (int k in Exif.id2Name.Keys) {
-                Exif.TagId x = (Exif.TagId)k;
-                tagIdEntries.Add(new TagIDEntry() { id = (int)x });
+                tagIdEntries.Add(new TagIDEntry() { id = k });
             }
         }
     }

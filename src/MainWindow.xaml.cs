@@ -331,7 +331,7 @@ namespace ExifWork
 
         private void buttonRemoveAllEntry_Click(object sender, RoutedEventArgs e)
         {
-            ((ExifFormatModel)ExifFormatView.DataContext).formatCollection.Clear();
+            ExifFormatView.exifFormatModel.formatCollection.Clear();
         }
 
         private void buttonRemoveSelectedEntry_Click(object sender, RoutedEventArgs e)
@@ -340,7 +340,7 @@ namespace ExifWork
             List<ExifFormatEntry> selectedFiles = new List<ExifFormatEntry>(ExifFormatView.ExifFormatList.SelectedItems.OfType<ExifFormatEntry>());
             foreach (ExifFormatEntry item in selectedFiles)
             {
-                ((ExifFormatModel)ExifFormatView.DataContext).formatCollection.Remove(item);
+                ExifFormatView.exifFormatModel.formatCollection.Remove(item);
             }
         }
 
@@ -349,7 +349,7 @@ namespace ExifWork
         /// </summary>
         private void buttonAddItem_Click(object sender, RoutedEventArgs e)
         {
-            ((ExifFormatModel)ExifFormatView.DataContext).formatCollection.Add(new ExifFormatEntry(true, ExifFormatEntry.FormatMethod.KEEP, 0));
+            ExifFormatView.exifFormatModel.formatCollection.Add(new ExifFormatEntry(true, ExifFormatEntry.FormatMethod.KEEP, 0));
         }
 
         /// <summary>
