@@ -31,8 +31,8 @@ namespace ExifWork {
 
             int n = 0;
 
-            foreach (ExifFormatEntry i in _exifFormatModel.formatCollection) {
-                if (i.exifId == tagIDEntry.id) { ++n; }
+            foreach (ExifFormatEntry entry in _exifFormatModel.formatCollection) {
+                if (entry.exifId == tagIDEntry.id) { ++n; }
                 // Only "more than one" matters, so counting stops at two.
                 if (n > 1) { break; }
             }

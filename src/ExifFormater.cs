@@ -30,7 +30,7 @@ namespace ExifWork {
             // Read before the file is deleted and recreated, then restored after the final save.
             DateTime dateTimeCreated = File.GetCreationTime(imageFileName);
             DateTime dateTimeModified = File.GetLastWriteTime(imageFileName);
-            FileAttributes dateAttributes = File.GetAttributes(imageFileName);
+            FileAttributes fileAttributes = File.GetAttributes(imageFileName);
 
             try {
                 image = Image.FromFile(imageFileName);
@@ -113,7 +113,7 @@ namespace ExifWork {
 
                 File.SetCreationTime(imageFileName, dateTimeCreated);
                 File.SetLastWriteTime(imageFileName, dateTimeModified);
-                File.SetAttributes(imageFileName, dateAttributes);
+                File.SetAttributes(imageFileName, fileAttributes);
             }
             finally {
                 // A failed save leaves the image open; the temp files can only go once it is disposed.

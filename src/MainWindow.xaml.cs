@@ -118,17 +118,17 @@ namespace ExifWork
         public void ThreadRunFormatting()
         {
             int cnt = 0;
-            foreach (TargetFile filePath in targetFileList)
+            foreach (TargetFile targetFile in targetFileList)
             {
                 cnt++;
                 try
                 {
-                    ExifFormater.formatImageExif(filePath.filePath, formatInfo, removeUnappointed);
+                    ExifFormater.formatImageExif(targetFile.filePath, formatInfo, removeUnappointed);
                 }
                 catch
                 {
                     // A file that cannot be rewritten, e.g. a read-only one, is reported and the run goes on.
-                    string failedPath = filePath.filePath;
+                    string failedPath = targetFile.filePath;
                     this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (SendOrPostCallback)delegate(Object obj)
                         {
                             System.Windows.MessageBox.Show("저장 중에 알 수 없는 오류가 발생하였습니다.[" + failedPath + "]", "Exif-Work", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -187,9 +187,9 @@ namespace ExifWork
                 if(entry.isEnabled)
                     formatInfo[entry.exifId] = new ExifFormatEntry(entry.isEnabled, entry.method, entry.exifId, entry.exifType, (byte[])entry.exifValue.Clone());
             }
-            foreach (TargetFile filePath in filePathCollection)
+            foreach (TargetFile targetFile in filePathCollection)
             {
-                targetFileList.Add(new TargetFile(filePath.filePath));
+                targetFileList.Add(new TargetFile(targetFile.filePath));
             }
 
             runProgressBar.Value = 0;
@@ -250,9 +250,9 @@ namespace ExifWork
                 {
                     AddFile(dirPath);
                 }
-                foreach (string filePath1 in Directory.GetFiles(filePath))
+                foreach (string childFilePath in Directory.GetFiles(filePath))
                 {
-                    AddFile(filePath1);
+                    AddFile(childFilePath);
                 }
                 return;
             }
@@ -337,8 +337,8 @@ namespace ExifWork
         private void buttonRemoveSelectedEntry_Click(object sender, RoutedEventArgs e)
         {
             // Copied first, for the same reason as the file list.
-            List<ExifFormatEntry> selectedFiles = new List<ExifFormatEntry>(ExifFormatView.ExifFormatList.SelectedItems.OfType<ExifFormatEntry>());
-            foreach (ExifFormatEntry item in selectedFiles)
+            List<ExifFormatEntry> selectedEntries = new List<ExifFormatEntry>(ExifFormatView.ExifFormatList.SelectedItems.OfType<ExifFormatEntry>());
+            foreach (ExifFormatEntry item in selectedEntries)
             {
                 ExifFormatView.exifFormatModel.formatCollection.Remove(item);
             }
